@@ -13,12 +13,12 @@ namespace PelroVan
 {
     internal sealed class DownloadForm : Form
     {
-        private const long PayloadSize = 102572061L;
+        private static readonly long PayloadSize = DownloadProduct.Size;
         private const string PayloadFileName = "cymevex-setup-0.1.22.exe";
-        private const string PayloadSha256 = "9bb51f18f88e179096c1f4bae850c12cfcd00d740e6284ead795f2bbcabc290e";
-        private const string PayloadVersion = "0.1.22";
-        private const string PrimaryUrl = "https://primary.example/installers/cymevex-setup-0.1.22.exe";
-        private const string MirrorUrl = "https://mirror.example/installers/cymevex-setup-0.1.22.exe";
+        private static readonly string PayloadSha256 = DownloadProduct.Sha256;
+        private const string PayloadVersion = DownloadProduct.Version;
+        private static readonly string PrimaryUrl = DownloadProduct.Url;
+        private static readonly string MirrorUrl = DownloadProduct.FallbackUrl;
 
         private readonly Label status;
         private readonly Label detail;
@@ -191,7 +191,7 @@ namespace PelroVan
             // 102572061 / 4 + 1 = 25643016, so the ranges start at 0, 25643016, 51286032 and
             // 76929048, and the last one is clipped to end at 102572060, which makes it 25643013
             // bytes.
-            const long segmentSize = PayloadSize / 4 + 1;
+            long segmentSize = PayloadSize / 4 + 1;
             for (int index = 0; index < 4; index++)
             {
                 long start = index * segmentSize;
