@@ -151,6 +151,7 @@ namespace PelroVan
                 {
                     throw new InvalidDataException("安装包完整性校验失败");
                 }
+                timer.Stop();
                 progress.Value = progress.Maximum;
                 detail.Text = "下载完成，即将打开安装向导";
                 cancel.Enabled = false;
@@ -160,8 +161,11 @@ namespace PelroVan
                 await Task.Delay(800);
                 Close();
             }
-            catch (OperationCanceledException)
+            catch (Exception) when (cancellation.IsCancellationRequested)
             {
+                // After a cancel, the aborted requests surface as WebException at any stage of
+                // the fallback chain, and all of them end here.
+                timer.Stop();
                 status.Text = "下载已取消";
                 detail.Text = "可以稍后重新运行在线安装器";
                 cancel.Text = "关闭";
@@ -173,6 +177,7 @@ namespace PelroVan
             }
             catch (Exception error)
             {
+                timer.Stop();
                 status.Text = "下载失败";
                 detail.Text = SafeMessage(error);
                 cancel.Text = "关闭";
