@@ -232,6 +232,8 @@ namespace PelroVan
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.AddRange(start, end);
+            // The default of two connections a host would queue two of the four ranges.
+            request.ServicePoint.ConnectionLimit = 4;
             request.UserAgent = "PelroVan/" + PayloadVersion;
             request.Timeout = 30000;
             request.ReadWriteTimeout = 30000;
