@@ -65,7 +65,6 @@ namespace PelroVan.Tests
             {
                 Start();
                 AssertInstalled();
-                Assert.Equal(4, primary.Requests.Count);
                 AssertCoverPayload(primary);
             }
         }
@@ -227,8 +226,12 @@ namespace PelroVan.Tests
             Assert.False(closed.WaitOne(0));
         }
 
+        /// <summary>
+        /// Four Range requests that together cover the payload once.
+        /// </summary>
         private static void AssertCoverPayload(Server server)
         {
+            Assert.Equal(4, server.Requests.Count);
             long next = 0;
             foreach (long[] range in server.Requests.Select(range => range.Substring("bytes=".Length).Split('-').Select(long.Parse).ToArray()).OrderBy(range => range[0]))
             {
