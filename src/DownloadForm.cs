@@ -115,9 +115,11 @@ namespace PelroVan
                     catch
                     {
                         // Bytes from the failed attempt are dropped from the counter, so the
-                        // progress bar restarts from zero for the next source.
+                        // progress bar restarts from zero for the next source. A cancel is no
+                        // failure of the source: it ends the download here, with no next source.
                         DeleteParts(target);
                         Interlocked.Exchange(ref received, 0);
+                        cancellation.Token.ThrowIfCancellationRequested();
                         fallback = true;
                     }
                     if (fallback)
@@ -132,6 +134,7 @@ namespace PelroVan
                         {
                             DeleteParts(target);
                             Interlocked.Exchange(ref received, 0);
+                            cancellation.Token.ThrowIfCancellationRequested();
                             single = true;
                         }
                         if (single)
@@ -163,8 +166,8 @@ namespace PelroVan
             }
             catch (Exception) when (cancellation.IsCancellationRequested)
             {
-                // After a cancel, the aborted requests surface as WebException at any stage of
-                // the fallback chain, and all of them end here.
+                // After a cancel, an aborted request can surface as a WebException instead of a
+                // cancellation, and both end here.
                 timer.Stop();
                 status.Text = "下载已取消";
                 detail.Text = "可以稍后重新运行在线安装器";

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -109,8 +110,15 @@ namespace PelroVan.Tests
                 Start();
                 Regex line = new Regex(@"^\d+ KB / \d+ KB    \d+ KB/s$");
                 Assert.True(WaitUntil(delegate { return line.IsMatch(Read()[1]) && OnForm(delegate { return Find<ProgressBar>().Value; }) > 0; }));
+                List<string> shown = new List<string>();
+                form.Invoke((MethodInvoker)delegate
+                {
+                    Label status = form.Controls.OfType<Label>().ElementAt(1);
+                    status.TextChanged += delegate { shown.Add(status.Text); };
+                });
                 Click();
                 AssertStays("下载已取消", "可以稍后重新运行在线安装器");
+                Assert.Equal(new[] { "下载已取消" }, shown);
                 Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(Target), "*.part*"));
                 Click();
                 Assert.True(closed.WaitOne(10000));
