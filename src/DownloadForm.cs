@@ -82,6 +82,7 @@ namespace PelroVan
             timer.Interval = 500;
             timer.Tick += UpdateProgress;
             timer.Start();
+            FormClosed += delegate { timer.Dispose(); };
         }
 
         private void OnClosing(object sender, FormClosingEventArgs args)
