@@ -1,7 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Drawing;
 
 namespace PelroVan {
     internal static class DownloadProduct {
